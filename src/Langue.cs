@@ -79,7 +79,7 @@ internal static class Langue
             ("WELLEFEN is not available yet. Come back soon!", "WELLEFEN aún no está disponible. ¡Vuelve pronto!"),
         ["Le jeu est introuvable apres la mise a jour."] =
             ("The game can't be found after the update.", "No se encuentra el juego tras la actualización."),
-        ["Le jeu est deja ouvert."] =
+        ["WELLEFEN est deja ouvert."] =
             ("The game is already running.", "El juego ya está abierto."),
         ["Ferme le jeu (ou termine « WELLEFEN » dans le Gestionnaire des taches), puis relance : la mise a jour pourra s installer."] =
             ("Close the game (or end \"WELLEFEN\" in Task Manager), then restart: the update can then install.",

@@ -27,11 +27,12 @@ internal static class Program
 
     private static HttpClient CreerHttp()
     {
-        var h = new SocketsHttpHandler
+        var h = new HttpClientHandler
         {
             AutomaticDecompression = DecompressionMethods.None, // les fichiers sont déjà compressés
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+            MaxConnectionsPerServer = EnParallele,              // net48 n'en ouvre que deux par défaut
         };
+        ServicePointManager.FindServicePoint(new Uri(BaseUrl)).ConnectionLeaseTimeout = (int)TimeSpan.FromMinutes(5).TotalMilliseconds;
         var c = new HttpClient(h) { Timeout = Timeout.InfiniteTimeSpan };
         c.DefaultRequestHeaders.UserAgent.ParseAdd("WELLEFEN-Lanceur/1.0");
         return c;
@@ -66,7 +67,7 @@ internal static class Program
                 var actuelle = Emplacement.Racine;
                 if (!Emplacement.Connu || changerEmplacement)
                 {
-                    var choix = fenetre.Invoke(() =>
+                    var choix = (string?)fenetre.Invoke(() =>
                     {
                         using var fen = new FenetreEmplacement(actuelle, Emplacement.Connu);
                         return fen.ShowDialog(fenetre) == DialogResult.OK ? fen.Choix : null;
