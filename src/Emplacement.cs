@@ -77,6 +77,7 @@ internal static class Emplacement
             info.SetAccessControl(acl);
             return 0;
         }
+        catch (PlatformNotSupportedException) { return 0; }   // pas d'ACL hors de Windows : le dossier créé suffit
         catch (Exception) { return 1; }
     }
 }
