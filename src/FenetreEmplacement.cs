@@ -70,7 +70,7 @@ internal sealed class FenetreEmplacement : Form
     }
 
     /// <summary>Essaie d'écrire dans le dossier ; null si c'est possible, sinon l'erreur.</summary>
-    internal static Exception? Ecriture(string dossier)
+    private static Exception? Ecriture(string dossier)
     {
         try
         {

@@ -44,9 +44,9 @@ public abstract class Essai : IDisposable
     protected void Arreter() => _serveur?.Dispose();
 
     /// <summary>Lance un exe (sous Mono) avec l'environnement du lanceur et attend sa ligne qui contient <paramref name="attendu"/>.</summary>
-    protected string Lancer(string exe, string attendu, string args = "")
+    protected string Lancer(string exe, string attendu)
     {
-        var start = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true };
         start.EnvironmentVariables["WELLEFEN_MAJ_URL"] = Url;
         var cmd = Path.GetFullPath(Binaire("../../../../stubs/cmd"));
         start.EnvironmentVariables["PATH"] = cmd + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
