@@ -84,6 +84,9 @@ internal static class Langue
         ["Ferme le jeu (ou termine « WELLEFEN » dans le Gestionnaire des taches), puis relance : la mise a jour pourra s installer."] =
             ("Close the game (or end \"WELLEFEN\" in Task Manager), then restart: the update can then install.",
              "Cierra el juego (o finaliza \"WELLEFEN\" en el Administrador de tareas) y vuelve a abrir: la actualización podrá instalarse."),
+        ["Une mise a jour est deja en cours. Relance WELLEFEN dans quelques minutes."] =
+            ("An update is already in progress. Restart WELLEFEN in a few minutes.",
+             "Ya hay una actualización en curso. Vuelve a abrir WELLEFEN en unos minutos."),
         // mises à jour — lignes de progression
         ["Verification des mises a jour..."] = ("Checking for updates...", "Buscando actualizaciones..."),
         ["Version {0} a jour."] = ("Version {0} up to date.", "Versión {0} actualizada."),

@@ -180,10 +180,11 @@ internal static class Program
             // Un seul lanceur à la fois : sinon deux processus se disputeraient les mêmes fichiers.
             using var verrou = new Mutex(false, "MELTAVIK_MAJ_VERROU");
             bool verrouille;
-            // Waiting is bounded to two minutes; if the lock is not obtained the update still
-            // proceeds, and it is released only when it was obtained.
+            // Waiting is bounded to two minutes; if the lock is not obtained nothing is touched and
+            // the player is asked to relaunch, and it is released only when it was obtained.
             try { verrouille = verrou.WaitOne(TimeSpan.FromMinutes(2)); }
             catch (AbandonedMutexException) { verrouille = true; }
+            if (!verrouille) return Langue.T("Une mise a jour est deja en cours. Relance WELLEFEN dans quelques minutes.");
             try
             {
                 // Runs under the lock so it cannot race with a background update working on the
@@ -269,13 +270,10 @@ internal static class Program
         catch (Exception) { return; }
 
         fenetre.Dire(Langue.T("Mise a jour du lanceur..."));
-        var contenu = Http.GetByteArrayAsync(UrlObjet(f)).GetAwaiter().GetResult();
-        // A downloaded launcher whose hash does not match is dropped, and the current one keeps
-        // running.
-        if (Convert.ToHexString(SHA256.HashData(contenu)).ToLowerInvariant() != f.Empreinte) return;
-
         var nouveau = chemin + ".nouveau";
-        File.WriteAllBytes(nouveau, contenu);
+        // Same download as the game files: abandoned after Silence without progress. A downloaded
+        // launcher whose hash does not match is dropped, and the current one keeps running.
+        if (!TelechargerVers(UrlObjet(f), nouveau, f, _ => { }).GetAwaiter().GetResult()) return;
 
         // Script différé : Windows ne peut pas écraser un exécutable en cours d'exécution.
         var script = Path.Combine(Path.GetTempPath(), "wellefen-unreal-maj.cmd");
