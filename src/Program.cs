@@ -178,10 +178,10 @@ internal static class Program
             var distant = TelechargerManifeste().GetAwaiter().GetResult();
 
             // Un seul lanceur à la fois : sinon deux processus se disputeraient les mêmes fichiers.
-            using var verrou = new Mutex(false, "MELTAVIK_MAJ_VERROU");
+            using var verrou = new Mutex(false, MajAuto.NomVerrou);
             bool verrouille;
             // Waiting is bounded to two minutes; if the lock is not obtained nothing is touched and
-            // the player is asked to relaunch, and it is released only when it was obtained.
+            // the player is asked to relaunch.
             try { verrouille = verrou.WaitOne(TimeSpan.FromMinutes(2)); }
             catch (AbandonedMutexException) { verrouille = true; }
             if (!verrouille) return Langue.T("Une mise a jour est deja en cours. Relance WELLEFEN dans quelques minutes.");
@@ -224,7 +224,7 @@ internal static class Program
             }
             finally
             {
-                if (verrouille) verrou.ReleaseMutex();
+                verrou.ReleaseMutex();
             }
             return null;
         }
