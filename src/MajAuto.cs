@@ -237,7 +237,7 @@ internal static class MajAuto
     private static async Task<bool> TelechargerDoucement(Program.Fichier f, string temporaire, CancellationToken arret)
     {
         var chrono = System.Diagnostics.Stopwatch.StartNew();
-        long lus = 0, dernierControle = 0;
+        long lus = 0;
         bool enPartie = Program.JeuOuvert(Emplacement.Jeu(Emplacement.Racine));
         return await Program.TelechargerVers(Program.UrlObjet(f), temporaire, f, _ => { }, async n =>
         {
@@ -245,12 +245,10 @@ internal static class MajAuto
             // Every 5 s the game state is checked again and the counters restart, so a change in
             // game state takes effect within that window and the rate is measured per window, not
             // over the whole file.
-            if (chrono.ElapsedMilliseconds - dernierControle > 5000) // on revérifie le jeu tous les 5 s.
+            if (chrono.ElapsedMilliseconds > 5000) // on revérifie le jeu tous les 5 s.
             {
-                dernierControle = chrono.ElapsedMilliseconds;
                 enPartie = Program.JeuOuvert(Emplacement.Jeu(Emplacement.Racine));
                 chrono.Restart();
-                dernierControle = 0;
                 lus = 0;
             }
             var limite = enPartie ? 512 * 1024 : 3 * 1024 * 1024;

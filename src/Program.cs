@@ -546,8 +546,7 @@ internal static class Program
             }
             if (rates.TryPeek(out var rate))
             {
-                var e = rate.Erreur;
-                var reseau = e is HttpRequestException or TaskCanceledException;
+                var reseau = rate.Erreur is HttpRequestException or TaskCanceledException;
                 // Network errors are rethrown unchanged so the caller can recognise them as being
                 // offline.
                 throw reseau ? rate.Erreur!
