@@ -17,7 +17,6 @@ internal static class Langue
     /// </summary>
     private static string Detecter()
     {
-        string sur;
         try
         {
             var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -35,10 +34,10 @@ internal static class Langue
                     if (i > 0 && ligne[..i].Trim() == "langue")
                     {
                         // The value is case-sensitive: "FR" or "Fr" is rejected.
-                        sur = ligne[(i + 1)..].Trim();
+                        var valeur = ligne[(i + 1)..].Trim();
                         // An unknown value does not stop the search. Later "langue=" lines are
                         // still tried, and the first valid one wins.
-                        if (sur == "fr" || sur == "en" || sur == "es") return sur;
+                        if (valeur == "fr" || valeur == "en" || valeur == "es") return valeur;
                     }
                 }
         }

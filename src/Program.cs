@@ -150,17 +150,17 @@ internal static class Program
     {
         // The trailing separator keeps "C:\Jeu2" from matching the prefix "C:\Jeu".
         var debut = Path.GetFullPath(jeu).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        foreach (var nom in ProcessusJeu.SelectMany(Process.GetProcessesByName))
+        foreach (var processus in ProcessusJeu.SelectMany(Process.GetProcessesByName))
         {
             try
             {
-                var chemin = nom.MainModule?.FileName;
+                var chemin = processus.MainModule?.FileName;
                 // A process whose path cannot be read is treated as running from this folder, so
                 // the update does not overwrite its files.
                 if (chemin == null || chemin.StartsWith(debut, StringComparison.OrdinalIgnoreCase)) return true;
             }
             catch { return true; }      // accès refusé, mais le processus existe : on prend la prudence
-            finally { nom.Dispose(); }
+            finally { processus.Dispose(); }
         }
         return false;
     }
